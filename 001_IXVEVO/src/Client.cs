@@ -1,0 +1,232 @@
+using System;
+using System.Collections;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+using System.Configuration.Install;
+using IXVEVO;
+
+namespace IXVEVO
+{
+    public class Client
+    {
+        private Assembly m_hppowerdata;
+        private object m_logger;
+        private object m_installer;
+
+        private string InstallDirectory;
+        private static bool m_bSilentInstall;
+
+        #region Functions
+
+        [return: MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+        public unsafe bool LogTraceInMessage(char* lpszIdentity, char* lpszSubIdentity, char* lpszMessage)
+        {
+            bool bResult = false;
+
+            if (null != m_logger)
+            {
+                TraceInMessageDelegate method = (TraceInMessageDelegate)Delegate.CreateDelegate(typeof(TraceInMessageDelegate), m_logger, "TraceInMessage");
+
+                if (null != method)
+                {
+                    string sIdentity = new string(lpszIdentity);
+                    string sSubIdentity = new string(lpszSubIdentity);
+                    string sMessage = new string(lpszMessage);
+
+                    bResult = method(sIdentity, sSubIdentity, sMessage);
+                }
+                else
+                {
+                    bResult = false;
+                }
+            }
+            return bResult;
+        }
+
+        [return: MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+        public unsafe bool LogTraceOutMessage(char* lpszIdentity, char* lpszSubIdentity, char* lpszMessage)
+        {
+            bool bResult = false;
+
+            if (null != m_logger)
+            {
+                TraceOutMessageDelegate method = (TraceOutMessageDelegate)Delegate.CreateDelegate(typeof(TraceOutMessageDelegate), m_logger, "TraceOutMessage");
+
+                if (null != method)
+                {
+                    string sIdentity = new string(lpszIdentity);
+                    string sSubIdentity = new string(lpszSubIdentity);
+                    string sMessage = new string(lpszMessage);
+
+                    bResult = method(sIdentity, sSubIdentity, sMessage);
+                }
+                else
+                {
+                    bResult = false;
+                }
+            }
+            return bResult;
+        }
+
+        [return: MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+        public unsafe bool LogInformationMessage(char* lpszIdentity, char* lpszSubIdentity, char* lpszMessage)
+        {
+            bool bResult = false;
+
+            if (null != m_logger)
+            {
+                InformationMessageDelegate method = (InformationMessageDelegate)Delegate.CreateDelegate(typeof(InformationMessageDelegate), m_logger, "InformationMessage");
+
+                if (null != method)
+                {
+                    string sIdentity = new string(lpszIdentity);
+                    string sSubIdentity = new string(lpszSubIdentity);
+                    string sMessage = new string(lpszMessage);
+
+                    bResult = method(sIdentity, sSubIdentity, sMessage);
+                }
+                else
+                {
+                    bResult = false;
+                }
+            }
+            return bResult;
+        }
+
+        [return: MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+        public unsafe bool LogWarningMessage(char* lpszIdentity, char* lpszSubIdentity, char* lpszMessage)
+        {
+            bool bResult = false;
+
+            if (null != m_logger)
+            {
+                WarningMessageDelegate method = (WarningMessageDelegate)Delegate.CreateDelegate(typeof(WarningMessageDelegate), m_logger, "WarningMessage");
+
+                if (null != method)
+                {
+                    string sIdentity = new string(lpszIdentity);
+                    string sSubIdentity = new string(lpszSubIdentity);
+                    string sMessage = new string(lpszMessage);
+
+                    bResult = method(sIdentity, sSubIdentity, sMessage);
+                }
+                else
+                {
+                    bResult = false;
+                }
+            }
+            return bResult;
+        }
+
+        [return: MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+        public unsafe bool LogErrorMessage(char* lpszIdentity, char* lpszSubIdentity, char* lpszMessage)
+        {
+            bool bResult = false;
+
+            if (null != m_logger)
+            {
+                ErrorMessageDelegate method = (ErrorMessageDelegate)Delegate.CreateDelegate(typeof(ErrorMessageDelegate), m_logger, "ErrorMessage");
+
+                if (null != method)
+                {
+                    string sIdentity = new string(lpszIdentity);
+                    string sSubIdentity = new string(lpszSubIdentity);
+                    string sMessage = new string(lpszMessage);
+
+                    bResult = method(sIdentity, sSubIdentity, sMessage);
+                }
+                else
+                {
+                    bResult = false;
+                }
+            }
+            return bResult;
+        }
+
+        [return: MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+        public unsafe bool LogCriticalInMessage(char* lpszIdentity, char* lpszSubIdentity, char* lpszMessage)
+        {
+            bool bResult = false;
+
+            if (null != m_logger)
+            {
+                CriticalMessageDelegate method = (CriticalMessageDelegate)Delegate.CreateDelegate(typeof(CriticalMessageDelegate), m_logger, "CriticalMessage");
+
+                if (null != method)
+                {
+                    string sIdentity = new string(lpszIdentity);
+                    string sSubIdentity = new string(lpszSubIdentity);
+                    string sMessage = new string(lpszMessage);
+
+                    bResult = method(sIdentity, sSubIdentity, sMessage);
+                }
+                else
+                {
+                    bResult = false;
+                }
+            }
+            return bResult;
+        }
+        #endregion
+
+        #region static Functions
+
+        public static void ShowMessageBox(string sText, string sCaption)
+        {
+            if (!m_bSilentInstall)
+            {
+                MessageBox.Show(sText, sCaption);
+            }
+        }
+
+        private IntPtr GetPtr(string s)
+        {
+            return System.Runtime.InteropServices.Marshal.StringToHGlobalUni(String.Empty);
+        }
+
+        private void FreePtr(ref IntPtr p)
+        {
+            if (IntPtr.Zero != p)
+            {
+                try
+                {
+                    System.Runtime.InteropServices.Marshal.FreeHGlobal(p);
+                }
+                catch (Exception)
+                {
+                }
+                p = IntPtr.Zero;
+            }
+        }
+        #endregion
+
+        #region delegates
+
+        [return: MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+        private delegate bool CriticalMessageDelegate(string sIdentity, string sSubIdentity, string sMessage);
+
+        [return: MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+        private delegate bool ErrorMessageDelegate(string sIdentity, string sSubIdentity, string sMessage);
+
+        [return: MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+        private delegate bool InformationMessageDelegate(string sIdentity, string sSubIdentity, string sMessage);
+
+        private delegate void InstallDelegate(IDictionary stateSaver);
+
+        [return: MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+        private delegate bool ManualInstallDelegate(
+            [MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+        bool bUseLocalFile, string sInstallDirectory);
+
+        [return: MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+        private delegate bool TraceInMessageDelegate(string sIdentity, string sSubIdentity, string sMessage);
+
+        [return: MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+        private delegate bool TraceOutMessageDelegate(string sIdentity, string sSubIdentity, string sMessage);
+
+        [return: MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+        private delegate bool WarningMessageDelegate(string sIdentity, string sSubIdentity, string sMessage);
+        #endregion
+    }
+}
