@@ -26,7 +26,7 @@ namespace IXVEVO
 
             if (null != m_logger)
             {
-                TraceInMessageDelegate method = (TraceInMessageDelegate)Delegate.CreateDelegate(typeof(TraceInMessageDelegate), m_logger, "TraceInMessage");
+                TraceInMessageDelegate method = (TraceInMessageDelegate)Delegate.CreateDelegate(typeof(TraceInMessageDelegate), m_logger, "FormatTraceInMessage");
 
                 if (null != method)
                 {
@@ -51,7 +51,7 @@ namespace IXVEVO
 
             if (null != m_logger)
             {
-                TraceOutMessageDelegate method = (TraceOutMessageDelegate)Delegate.CreateDelegate(typeof(TraceOutMessageDelegate), m_logger, "TraceOutMessage");
+                TraceOutMessageDelegate method = (TraceOutMessageDelegate)Delegate.CreateDelegate(typeof(TraceOutMessageDelegate), m_logger, "FormatTraceOutMessage");
 
                 if (null != method)
                 {
@@ -76,7 +76,7 @@ namespace IXVEVO
 
             if (null != m_logger)
             {
-                InformationMessageDelegate method = (InformationMessageDelegate)Delegate.CreateDelegate(typeof(InformationMessageDelegate), m_logger, "InformationMessage");
+                InformationMessageDelegate method = (InformationMessageDelegate)Delegate.CreateDelegate(typeof(InformationMessageDelegate), m_logger, "FormatInformationMessage");
 
                 if (null != method)
                 {
@@ -101,7 +101,7 @@ namespace IXVEVO
 
             if (null != m_logger)
             {
-                WarningMessageDelegate method = (WarningMessageDelegate)Delegate.CreateDelegate(typeof(WarningMessageDelegate), m_logger, "WarningMessage");
+                WarningMessageDelegate method = (WarningMessageDelegate)Delegate.CreateDelegate(typeof(WarningMessageDelegate), m_logger, "FormatWarningMessage");
 
                 if (null != method)
                 {
@@ -126,7 +126,7 @@ namespace IXVEVO
 
             if (null != m_logger)
             {
-                ErrorMessageDelegate method = (ErrorMessageDelegate)Delegate.CreateDelegate(typeof(ErrorMessageDelegate), m_logger, "ErrorMessage");
+                ErrorMessageDelegate method = (ErrorMessageDelegate)Delegate.CreateDelegate(typeof(ErrorMessageDelegate), m_logger, "FormatErrorMessage");
 
                 if (null != method)
                 {
@@ -151,7 +151,7 @@ namespace IXVEVO
 
             if (null != m_logger)
             {
-                CriticalMessageDelegate method = (CriticalMessageDelegate)Delegate.CreateDelegate(typeof(CriticalMessageDelegate), m_logger, "CriticalMessage");
+                CriticalMessageDelegate method = (CriticalMessageDelegate)Delegate.CreateDelegate(typeof(CriticalMessageDelegate), m_logger, "FormatCriticalMessage");
 
                 if (null != method)
                 {

@@ -88,32 +88,32 @@ namespace setup
 
 		private static void LogTraceInMessage(String sIdentity, String sSubIdentity, String sMessage)
 		{
-			LogMessage(enLogLevel.eTraceIn, sIdentity, sSubIdentity, sMessage);
+			LogMessage(enLogLevel.TraceIn, sIdentity, sSubIdentity, sMessage);
 		}
 		
 		private static void LogTraceOutMessage(String sIdentity, String sSubIdentity, String sMessage)
 		{
-			LogMessage(enLogLevel.eTraceOut, sIdentity, sSubIdentity, sMessage);
+			LogMessage(enLogLevel.TraceOut, sIdentity, sSubIdentity, sMessage);
 		}
 		
 		private static void LogInformationMessage(String sIdentity, String sSubIdentity, String sMessage)
 		{
-			LogMessage(enLogLevel.eInformation, sIdentity, sSubIdentity, sMessage);
+			LogMessage(enLogLevel.Information, sIdentity, sSubIdentity, sMessage);
 		}
 		
 		private static void LogWarningMessage(String sIdentity, String sSubIdentity, String sMessage)
 		{
-			LogMessage(enLogLevel.eWarning, sIdentity, sSubIdentity, sMessage);
+			LogMessage(enLogLevel.Warning, sIdentity, sSubIdentity, sMessage);
 		}
 		
 		private static void LogErrorMessage(String sIdentity, String sSubIdentity, String sMessage)
 		{
-			LogMessage(enLogLevel.eError, sIdentity, sSubIdentity, sMessage);
+			LogMessage(enLogLevel.Error, sIdentity, sSubIdentity, sMessage);
 		}
 		
 		private static void LogCriticalMessage(String sIdentity, String sSubIdentity, String sMessage)
 		{
-			LogMessage(enLogLevel.eCritical, sIdentity, sSubIdentity, sMessage);
+			LogMessage(enLogLevel.Critical, sIdentity, sSubIdentity, sMessage);
 		}
 
 		private static void LogMessage(enLogLevel eLogLevel, String sIdentity, String sSubIdentity, String sMessage)
@@ -129,37 +129,37 @@ namespace setup
 						default:
 						break;
 
-						case enLogLevel.eTraceIn:
+						case enLogLevel.TraceIn:
 						{
 							m_logger.FormatTraceInMessage(sIdentity, sSubIdentity, sMessage);
 						}
 						break;
 
-						case enLogLevel.eTraceOut:
+						case enLogLevel.TraceOut:
 						{
 							m_logger.FormatTraceOutMessage(sIdentity, sSubIdentity, sMessage);
 						}
 						break;
 
-						case enLogLevel.eInformation:
+						case enLogLevel.Information:
 						{
 							m_logger.FormatInformationMessage(sIdentity, sSubIdentity, sMessage);
 						}
 						break;
 
-						case enLogLevel.eWarning:
+						case enLogLevel.Warning:
 						{
 							m_logger.FormatWarningMessage(sIdentity, sSubIdentity, sMessage);
 						}
 						break;
 
-						case enLogLevel.eError:
+						case enLogLevel.Error:
 						{
 							m_logger.FormatErrorMessage(sIdentity, sSubIdentity, sMessage);
 						}
 						break;
 
-						case enLogLevel.eCritical:
+						case enLogLevel.Critical:
 						{
 							m_logger.FormatCriticalMessage(sIdentity, sSubIdentity, sMessage);
 						}

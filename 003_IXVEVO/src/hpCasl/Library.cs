@@ -15,7 +15,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.Xml;
 using System.Security.Cryptography.X509Certificates;
 using System.Reflection;
-using SecurityLib;
+using IXVEVO.SigCheck;
 using Microsoft.Win32;
 using System.Security.Cryptography.Pkcs;
 using System.ServiceProcess;
@@ -128,12 +128,12 @@ namespace hpCasl
                 string  sAssemblyFilename = caslAssembly.Location;
                 string  sCertificateFilename = caslAssembly.Location + ".hpsign";
 
-                bValidSignature = Validate.HasValidSignature(sAssemblyFilename, sCertificateFilename);
+                bValidSignature = SignatureValidator.IsValidSignature(sAssemblyFilename, sCertificateFilename);
 
                 if (!bValidSignature)
                 {
                     sCertificateFilename = ProgramFilesx86 + @"\MellaDor\Shared\hpCaslLibrary.dll.hpsign";
-                    bValidSignature = Validate.HasValidSignature(sAssemblyFilename, sCertificateFilename);
+                    bValidSignature = SignatureValidator.IsValidSignature(sAssemblyFilename, sCertificateFilename);
                 }
             }
 

@@ -12,6 +12,15 @@ using System.ServiceProcess;
 
 namespace hpCasl
 {
+    public enum enReturnCode
+    {
+        e_OK = 0,
+        e_GENERAL_EXCEPTION,
+        e_INVALID_PARAMETER,
+        e_MISSING_COMPONENT,
+        e_INVALID_HP_SIGNATURE
+    };
+
     public enum enEventType
     {
         Default		= 0,

@@ -167,4 +167,25 @@ namespace IXVEVO.PowerData
             return resultstr;
         }
     }
+
+    /// <summary>
+    /// Raised by the XML classes when a document cannot be loaded, normalized or validated.
+    /// </summary>
+    [Serializable]
+    [ComVisible(false)]
+    public class CynotroXmlException : CynotroException
+    {
+        public CynotroXmlException( string sMessage, System.Exception inner )
+            : base( sMessage, inner )
+        {
+        }
+        public CynotroXmlException( System.Exception inner )
+            : base( inner )
+        {
+        }
+        public CynotroXmlException( string sMessage )
+            : base( sMessage )
+        {
+        }
+    }
 }

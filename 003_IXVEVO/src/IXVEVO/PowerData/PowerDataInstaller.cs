@@ -230,6 +230,7 @@ namespace IXVEVO.PowerData {
                     }
 
                     if(bString) {
+                        sw.Flush();
                         stream.Position = 0;
                         byte[] buf = new byte[stream.Length];
                         stream.Read(buf, 0, buf.Length);
@@ -405,7 +406,7 @@ namespace IXVEVO.PowerData {
             }
         }
 
-        private static string LogFileName {
+        internal static string LogFileName {
             get {
                 string sRoot = AppData;
 
@@ -700,7 +701,7 @@ namespace IXVEVO.PowerData {
 
             m_bRepair = IsRepair;
 
-            if(IsRepair) {
+            {
                 Assembly executingAssembly = Assembly.GetExecutingAssembly();
                 if(null != executingAssembly) {
                     DirectoryInfo source = new FileInfo(executingAssembly.Location).Directory;
@@ -1044,6 +1045,7 @@ namespace IXVEVO.PowerData {
                 LogInformationMessage(PowerType, "HpPowerDataExists", "Successfully created an XmlReader based on evidence file, " + sEvidenceFile);
 
                 hppdXML = new IXVEVO.PowerData.Xml.HPPowerData(vr);
+                vr.Close();
                 LogInformationMessage(PowerType, "HpPowerDataExists", "Successfully instantiated an XML data object based on evidence file, " + sEvidenceFile);
             } catch(FileNotFoundException ex) {
                 LogErrorMessage(PowerType, "HpPowerDataExists", "FileNotFoundException received attempting to open evidence file, " + sEvidenceFile + ". Exception: " + CynotroException.GetMessages(ex));

@@ -1,0 +1,93 @@
+using System;
+using System.IO;
+using System.Security.Cryptography;
+using System.Xml;
+using IXVEVO.PowerData;
+using IXVEVO.PowerData.Xml;
+using IXVEVO.SigCheck;
+using Xunit;
+
+namespace IXVEVO.Tests
+{
+    public class LibraryTests : IDisposable
+    {
+        private readonly TestFolders m_folders = new TestFolders();
+
+        public void Dispose()
+        {
+            m_folders.Dispose();
+        }
+
+        [Fact]
+        public void LoggerAppendsWellFormedEntriesToTheLogFile()
+        {
+            PowerLogger logger = new PowerLogger();
+            Assert.True(logger.FormatWarningMessage("id <1>", "sub & co", "first ]]> <message>"));
+            Assert.True(logger.FormatErrorMessage("id", "sub", "second"));
+
+            XmlDocument xd = new XmlDocument();
+            xd.Load(m_folders.LogFile);
+            XmlNodeList entries = xd.SelectNodes("/LogFile/LogEntry");
+            Assert.Equal(2, entries.Count);
+            Assert.Equal("first ]]> <message>", entries[0]["Message"].InnerText);
+            Assert.Equal("id <1>", entries[0]["Identity"].InnerText);
+            Assert.Equal("sub & co", entries[0]["SubIdentity"].InnerText);
+            Assert.Equal("Warning", entries[0]["LogLevel"].InnerText);
+            Assert.Equal("Error", entries[1]["LogLevel"].InnerText);
+        }
+
+        [Fact]
+        public void EvidenceIsValidatedAgainstTheSchema()
+        {
+            Assert.True(new HPPowerData(TestFolders.Evidence("8000", "Intel", "a.xml")).Validate());
+
+            // Without a namespace the root gets the schema's namespace before validation.
+            Assert.True(new HPPowerData("<HPPowerData><TargetPlatform><Evidence><SystemID>1</SystemID></Evidence><HPPA_DAT>a.xml</HPPA_DAT></TargetPlatform></HPPowerData>").Validate());
+
+            HPPowerData missingDat = new HPPowerData("<HPPowerData xmlns=\"" + TestFolders.Ns + "\"><TargetPlatform><Evidence><SystemID>1</SystemID></Evidence></TargetPlatform></HPPowerData>");
+            Assert.False(missingDat.Validate());
+            Assert.IsType<CynotroXmlException>(missingDat.ValidationException);
+
+            Assert.False(new HPPowerData("<HPPowerData xmlns=\"" + TestFolders.Ns + "\"/>").Validate());
+            Assert.Throws<CynotroXmlException>(() => new HPPowerData("<HPPowerData>"));
+        }
+
+        [Fact]
+        public void SignaturesAreRefusedForMissingFilesAndForeignKeys()
+        {
+            string sFile = Path.Combine(m_folders.Root, "signed.dll");
+            File.WriteAllText(sFile, "payload");
+            Assert.False(SignatureValidator.IsValidSignature(sFile, sFile + ".hpsign"));
+            Assert.False(SignatureValidator.IsValidSignature(sFile + ".missing", sFile));
+
+            string sOther = Path.Combine(m_folders.Root, "other.dll");
+            File.WriteAllText(sOther, "payload");
+            using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(1024))
+            {
+                byte[] abySignature = rsa.SignData(File.ReadAllBytes(sOther), new SHA1CryptoServiceProvider());
+                Array.Reverse(abySignature);
+                File.WriteAllBytes(sOther + ".hpsign", abySignature);
+            }
+            Assert.False(SignatureValidator.IsValidSignature(sOther, sOther + ".hpsign"));
+        }
+
+        [Fact]
+        public void DumpCPUInfoPrintsTheFirmwareValues()
+        {
+            Environment.SetEnvironmentVariable("HPSMBIOS_ProcessorType", "Core i7");
+            Environment.SetEnvironmentVariable("HPSMBIOS_byProcessorFamily", "198");
+            try
+            {
+                string sInfo = PowerDataInstaller.DumpCPUInfo(true);
+                Assert.Contains("Processor is Core i7", sInfo);
+                Assert.Contains("Processor family: 0xC6", sInfo);
+                Assert.Contains("Processor manufacturer: " + Environment.NewLine, sInfo);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("HPSMBIOS_ProcessorType", null);
+                Environment.SetEnvironmentVariable("HPSMBIOS_byProcessorFamily", null);
+            }
+        }
+    }
+}
