@@ -1,7 +1,7 @@
 /*
  * Stand-in for Windows Installer, which these machines lack. It is built twice: as msiexec.exe
- * (Windows Installer itself, placed on PATH) and as HPPowerDataInstall.exe (the product's Windows
- * Installer package, placed beside setup.exe). Either one runs the installer actions of the
+ * (Windows Installer itself) and as HPPowerDataInstall.exe (the product's Windows
+ * Installer package); both are placed beside setup.exe. Either one runs the installer actions of the
  * IXVEVO.dll that lies beside the package (its [RunInstaller(true)] types), as Windows Installer's
  * custom actions do:
  *   install (no /x, no /f...)       -> Install and Commit (Rollback when Install fails)
