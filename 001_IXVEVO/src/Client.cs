@@ -17,6 +17,22 @@ namespace IXVEVO
         private string InstallDirectory;
         private static bool m_bSilentInstall;
 
+        #region Constructors
+
+        public Client(string sInstallDirectory, bool bSilentInstall)
+        {
+            InstallDirectory = sInstallDirectory;
+            m_bSilentInstall = bSilentInstall;
+
+            m_hppowerdata = Assembly.LoadFrom(System.IO.Path.Combine(InstallDirectory, "IXVEVO.dll"));
+            if (null != m_hppowerdata)
+            {
+                m_logger = m_hppowerdata.CreateInstance("IXVEVO.PowerData.PowerLogger");
+                m_installer = Activator.CreateInstance(m_hppowerdata.GetType("IXVEVO.PowerData.PowerDataInstaller", true), new object[] { m_bSilentInstall });
+            }
+        }
+        #endregion
+
         #region Functions
 
         [return: MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
@@ -164,6 +180,36 @@ namespace IXVEVO
                 else
                 {
                     bResult = false;
+                }
+            }
+            return bResult;
+        }
+
+        public void Install(IDictionary stateSaver)
+        {
+            if (null != m_installer)
+            {
+                InstallDelegate method = (InstallDelegate)Delegate.CreateDelegate(typeof(InstallDelegate), m_installer, "Install");
+
+                if (null != method)
+                {
+                    method(stateSaver);
+                }
+            }
+        }
+
+        [return: MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+        public bool ManualInstall([MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool bUseLocalFile, string sInstallDirectory)
+        {
+            bool bResult = false;
+
+            if (null != m_installer)
+            {
+                ManualInstallDelegate method = (ManualInstallDelegate)Delegate.CreateDelegate(typeof(ManualInstallDelegate), m_installer, "ManualInstall");
+
+                if (null != method)
+                {
+                    bResult = method(bUseLocalFile, sInstallDirectory);
                 }
             }
             return bResult;
