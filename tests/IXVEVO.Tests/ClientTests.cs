@@ -33,16 +33,14 @@ namespace IXVEVO.Tests
         [Fact]
         public void InstallAndManualInstallAreHandedOnToTheInstaller()
         {
-            string sLocal = Path.Combine(m_folders.Root, "local") + Path.DirectorySeparatorChar;
             TestFolders.Platform("8000", null);
-            TestFolders.WritePackage(sLocal, "8000", null, "dat");
             TestFolders.WritePackage(m_folders.BinDir, "8000", null, "dat");
             Client client = new Client(m_folders.BinDir, true);
 
-            Assert.True(client.ManualInstall(true, sLocal));
             client.Install(new System.Collections.Hashtable());
-
             Assert.Equal("dat", File.ReadAllText(Path.Combine(m_folders.PowerDataDir, "P1_DAT.xml")));
+
+            Assert.True(client.ManualInstall(true, m_folders.BinDir + Path.DirectorySeparatorChar));
         }
     }
 }
