@@ -4,7 +4,10 @@
  * Installer package); both are placed beside setup.exe. Either one runs the installer actions of the
  * IXVEVO.dll that lies beside the package (its [RunInstaller(true)] types), as Windows Installer's
  * custom actions do:
- *   install (no /x, no /f...)       -> Install and Commit (Rollback when Install fails)
+ *   install (no /x, no /f...)       -> places the package's files, the *.xml and *.xml.hpsign beside it,
+ *                                      in %ProgramFiles%\MellaDor\IXVEVO Power Data (as the package
+ *                                      does before its custom actions run), then Install and Commit
+ *                                      (Rollback when Install fails)
  *   /x or /uninstall                -> Uninstall
  *   /f... (repair)                  -> Install with /isrepair=yes, and Commit
  * The package is an argument ending in .msi, else the stand-in itself. The exit code is 0,
@@ -46,6 +49,20 @@ namespace WindowsInstaller
 			}
 
 			String sAssembly = Path.Combine(Path.GetDirectoryName(sPackage), "IXVEVO.dll");
+
+			if((false == bUninstall) && (false == bRepair))
+			{
+				String sTarget = Path.Combine(Environment.GetEnvironmentVariable("ProgramFiles"), "MellaDor", "IXVEVO Power Data");
+				Directory.CreateDirectory(sTarget);
+
+				foreach(String sPattern in new String[] { "*.xml", "*.xml.hpsign" })
+				{
+					foreach(String sFile in Directory.GetFiles(Path.GetDirectoryName(sPackage), sPattern))
+					{
+						File.Copy(sFile, Path.Combine(sTarget, Path.GetFileName(sFile)), true);
+					}
+				}
+			}
 
 			// The custom action data, as Windows' InstallContext parses it (Mono's keeps the "/" in the names).
 			InstallContext context = new InstallContext(null, new String[0]);

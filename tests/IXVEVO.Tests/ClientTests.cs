@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using System.Configuration.Install;
 using System.IO;
 using System.Xml;
 using Xunit;
@@ -33,14 +35,15 @@ namespace IXVEVO.Tests
         [Fact]
         public void InstallAndManualInstallAreHandedOnToTheInstaller()
         {
-            TestFolders.Platform("8000", null);
-            TestFolders.WritePackage(m_folders.BinDir, "8000", null, "dat");
+            TestFolders.WritePackage(m_folders.PowerDataDir, "8000", null, "dat");
             Client client = new Client(m_folders.BinDir, true);
 
-            client.Install(new System.Collections.Hashtable());
-            Assert.Equal("dat", File.ReadAllText(Path.Combine(m_folders.PowerDataDir, "P1_DAT.xml")));
+            TestFolders.Platform("9000", null);
+            Assert.Throws<InstallException>(() => client.Install(new Hashtable()));
 
-            Assert.True(client.ManualInstall(true, m_folders.BinDir + Path.DirectorySeparatorChar));
+            TestFolders.Platform("8000", null);
+            client.Install(new Hashtable());
+            Assert.True(client.ManualInstall(true, m_folders.PowerDataDir + Path.DirectorySeparatorChar));
         }
     }
 }

@@ -57,9 +57,10 @@ namespace IXVEVO.Tests
         }
 
         [Fact]
-        public void InstallCopiesTheEvidenceAndRefusesAnUnknownPlatform()
+        public void InstallRefusesAnUnknownPlatformAndOnlyARepairCopiesTheFilesBesideTheLibrary()
         {
-            TestFolders.WritePackage(m_folders.BinDir, "8000", null, "dat");
+            TestFolders.WritePackage(m_folders.PowerDataDir, "8000", null, "dat");
+            TestFolders.WritePackage(m_folders.BinDir, "8000", null, "repaired dat");
             TestFolders.Platform("9000", null);
 
             InstallException e = Assert.Throws<InstallException>(() => m_installer.Install(new Hashtable()));
@@ -67,13 +68,16 @@ namespace IXVEVO.Tests
 
             TestFolders.Platform("8000", null);
             m_installer.Install(new Hashtable());
-            Assert.True(File.Exists(Path.Combine(m_folders.PowerDataDir, "HPPowerData.xml")));
-            Assert.True(File.Exists(Path.Combine(m_folders.PowerDataDir, "P1_DAT.xml")));
+            Assert.Equal("dat", File.ReadAllText(Path.Combine(m_folders.PowerDataDir, "P1_DAT.xml")));
+
+            m_installer.Context.Parameters["isrepair"] = "yes";
+            m_installer.Install(new Hashtable());
+            Assert.Equal("repaired dat", File.ReadAllText(Path.Combine(m_folders.PowerDataDir, "P1_DAT.xml")));
         }
 
         private void InstallAndCommit()
         {
-            TestFolders.WritePackage(m_folders.BinDir, "8000", null, "new dat");
+            TestFolders.WritePackage(m_folders.PowerDataDir, "8000", null, "new dat");
             TestFolders.Platform("8000", null);
             Directory.CreateDirectory(m_folders.AssistantDir);
             File.WriteAllText(DatFile, "old dat");

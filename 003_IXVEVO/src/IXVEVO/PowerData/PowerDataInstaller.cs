@@ -701,7 +701,7 @@ namespace IXVEVO.PowerData {
 
             m_bRepair = IsRepair;
 
-            {
+            if(IsRepair) {
                 Assembly executingAssembly = Assembly.GetExecutingAssembly();
                 if(null != executingAssembly) {
                     DirectoryInfo source = new FileInfo(executingAssembly.Location).Directory;
