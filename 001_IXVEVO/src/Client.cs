@@ -228,7 +228,7 @@ namespace IXVEVO
 
         private IntPtr GetPtr(string s)
         {
-            return System.Runtime.InteropServices.Marshal.StringToHGlobalUni(String.Empty);
+            return System.Runtime.InteropServices.Marshal.StringToHGlobalUni(s);
         }
 
         private void FreePtr(ref IntPtr p)

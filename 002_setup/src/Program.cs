@@ -208,6 +208,7 @@ namespace setup
 						else
 						{
 							Object obValue = rkLookin.GetValue("Version");
+							rkLookin.Close();
 
 							if(null == obValue)
 							{
@@ -437,6 +438,11 @@ namespace setup
 				{
 					iErr = 1;
 				}
+
+				if(true == bServiceStopped)
+				{
+					ControlService(false);
+				}
 			}
 			else
 			{
@@ -479,8 +485,8 @@ namespace setup
 
 					if(true == bPerformRepair)
 					{
-						if(((String.Compare(sCmdLineArgs[i], "/uininstall", true) == 0) ||
-							(String.Compare(sCmdLineArgs[i], "-uininstall", true) == 0) ||
+						if(((String.Compare(sCmdLineArgs[i], "/uninstall", true) == 0) ||
+							(String.Compare(sCmdLineArgs[i], "-uninstall", true) == 0) ||
 							(String.Compare(sCmdLineArgs[i], "-x", true) == 0)   ||
 							(String.Compare(sCmdLineArgs[i], "/x", true) == 0)))
 						{

@@ -83,10 +83,15 @@ namespace IXVEVO.Tests
         {
             Setup("/quiet");
             MarkInstalled();
+            string sRepairCopy = Path.Combine(m_folders.Root, "APPDATA", "MellaDor", "HP Power Data", "HPPOWERDATAINSTALL", "IXVEVO.dll");
 
-            Assert.Equal(0, Setup("/quiet /x"));
+            foreach (string sSwitch in new[] { "/x", "/uninstall" })
+            {
+                Assert.Equal(0, Setup("/quiet " + sSwitch));
 
-            Assert.False(File.Exists(Cached("HPPowerData.xml")));
+                Assert.False(File.Exists(Cached("HPPowerData.xml")));
+                Assert.False(File.Exists(sRepairCopy));
+            }
         }
 
         [Fact]
