@@ -33,6 +33,9 @@ namespace IXVEVO.Tests
 
         private string DatFile { get { return Path.Combine(m_folders.AssistantDir, "HPPA_DAT.xml"); } }
 
+        /// <summary>Where setup copies its folder before it repairs through msiexec.</summary>
+        private string RepairCopy { get { return Path.Combine(m_folders.Root, "APPDATA", "MellaDor", "HP Power Data", "HPPOWERDATAINSTALL", "IXVEVO.dll"); } }
+
         private string Cached(string sFile)
         {
             return Path.Combine(m_folders.Root, "SystemRoot", "Installer", sFile);
@@ -83,14 +86,13 @@ namespace IXVEVO.Tests
         {
             Setup("/quiet");
             MarkInstalled();
-            string sRepairCopy = Path.Combine(m_folders.Root, "APPDATA", "MellaDor", "HP Power Data", "HPPOWERDATAINSTALL", "IXVEVO.dll");
 
             foreach (string sSwitch in new[] { "/x", "/uninstall" })
             {
                 Assert.Equal(0, Setup("/quiet " + sSwitch));
 
                 Assert.False(File.Exists(Cached("HPPowerData.xml")));
-                Assert.False(File.Exists(sRepairCopy));
+                Assert.False(File.Exists(RepairCopy));
             }
         }
 
@@ -104,7 +106,7 @@ namespace IXVEVO.Tests
             Assert.Equal(0, Setup("/quiet"));
 
             Assert.Equal("new dat", File.ReadAllText(Cached("P1_DAT.xml")));
-            Assert.True(File.Exists(Path.Combine(m_folders.Root, "APPDATA", "MellaDor", "HP Power Data", "HPPOWERDATAINSTALL", "IXVEVO.dll")));
+            Assert.True(File.Exists(RepairCopy));
         }
     }
 }
