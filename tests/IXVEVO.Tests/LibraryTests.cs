@@ -1,6 +1,11 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Security.Cryptography;
+using System.Threading;
 using System.Xml;
 using IXVEVO.PowerData;
 using IXVEVO.PowerData.Xml;
@@ -49,6 +54,8 @@ namespace IXVEVO.Tests
             Assert.IsType<CynotroXmlException>(missingDat.ValidationException);
 
             Assert.False(new HPPowerData("<HPPowerData xmlns=\"" + TestFolders.Ns + "\"/>").Validate());
+            // A root in another namespace keeps it.
+            Assert.Equal("urn:other", new HPPowerData("<HPPowerData xmlns=\"urn:other\"/>").Document.DocumentElement.NamespaceURI);
             Assert.Throws<CynotroXmlException>(() => new HPPowerData("<HPPowerData>"));
         }
 
@@ -69,6 +76,77 @@ namespace IXVEVO.Tests
                 File.WriteAllBytes(sOther + ".hpsign", abySignature);
             }
             Assert.False(SignatureValidator.IsValidSignature(sOther, sOther + ".hpsign"));
+        }
+
+        [Fact]
+        public void ASignatureIsCheckedAgainWhenItsFileIsReplaced()
+        {
+            string sFile = Path.Combine(m_folders.Root, "signed.dll");
+            File.WriteAllText(sFile, "payload");
+            FieldInfo keys = typeof(SignatureValidator).GetField("m_lstKeys", BindingFlags.NonPublic | BindingFlags.Static);
+            using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(1024))
+            {
+                byte[] abySignature = rsa.SignData(File.ReadAllBytes(sFile), new SHA1CryptoServiceProvider());
+                Array.Reverse(abySignature);
+                File.WriteAllBytes(sFile + ".hpsign", abySignature);
+                keys.SetValue(null, new List<byte[]> { rsa.ExportCspBlob(false) });
+            }
+            try
+            {
+                Assert.True(SignatureValidator.IsValidSignature(sFile, sFile + ".hpsign"));
+                File.WriteAllText(sFile, "replaced");
+                Assert.False(SignatureValidator.IsValidSignature(sFile, sFile + ".hpsign"));
+            }
+            finally
+            {
+                keys.SetValue(null, null);
+            }
+        }
+
+        [Fact]
+        public void ExceptionsAreWrittenWithEveryStackFrame()
+        {
+            try
+            {
+                throw new CynotroException("a < b");
+            }
+            catch (CynotroException e)
+            {
+                string[] asFrames = e.StackTrace.Replace("\r", "").Split('\n');
+                foreach (string sXml in new[] { e.ProcessException(), CynotroException.ProcessException(e) })
+                {
+                    XmlDocument xd = new XmlDocument();
+                    xd.LoadXml(sXml);
+                    Assert.Equal("a < b", xd.SelectSingleNode("/Error/Exception").InnerText);
+                    Assert.Equal(asFrames, xd.SelectNodes("/Error/StackTrace/Trace").Cast<XmlNode>().Select(n => n.InnerText));
+                }
+            }
+        }
+
+        [Fact]
+        public void TheNoPowerDataMessageFollowsTheUICulture()
+        {
+            CultureInfo ui = Thread.CurrentThread.CurrentUICulture;
+            try
+            {
+                Thread.CurrentThread.CurrentUICulture = new CultureInfo("zh-CN");
+                Assert.Equal("目前没有针对此平台的 IXVEVO Power Data 更新版本。", Constants.NOHPPOWERDATA);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentUICulture = ui;
+            }
+        }
+
+        [Fact]
+        public void TheXmlDeclarationGoesAheadOfWhatPrecedesTheRoot()
+        {
+            HPPowerData data = new HPPowerData("<!--evidence--><HPPowerData xmlns=\"" + TestFolders.Ns + "\"/>");
+            data.SetXmlDeclaration();
+            // The second call replaces the declaration the first one wrote.
+            data.SetXmlDeclaration();
+            Assert.Equal(new[] { XmlNodeType.XmlDeclaration, XmlNodeType.Comment, XmlNodeType.Element },
+                data.Document.ChildNodes.Cast<XmlNode>().Select(n => n.NodeType).ToArray());
         }
 
         [Fact]

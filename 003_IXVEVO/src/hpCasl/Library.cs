@@ -158,6 +158,7 @@ namespace hpCasl
                 {
                     object o = rkTargetSubKey.GetValue(Policy);
                     strReturnValue = o as string;
+                    rkTargetSubKey.Close();
                 }
             }
             catch

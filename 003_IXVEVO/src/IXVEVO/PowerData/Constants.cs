@@ -53,6 +53,7 @@ namespace IXVEVO.PowerData
                 m_dicLangSubst.Add("zh-cht", "zh-TW");
                 m_dicLangSubst.Add("zh-hant", "zh-TW");
                 m_dicLangSubst.Add("zh-hans", "zh-CHS");
+                m_dicLangSubst.Add("zh-cn", "zh-CHS");
             }
         }
 

@@ -38,9 +38,9 @@ namespace IXVEVO.PowerData
         }
 
         /// <summary>
-        /// A Trace element is added each time a newline is reached, holding the characters gathered
-        /// since the previous one. An exception that was never thrown has a null StackTrace, which
-        /// leaves the StackTrace element without children.
+        /// A Trace element is added each time a newline or the end is reached, holding the characters
+        /// gathered since the previous one, without carriage returns. An exception that was never
+        /// thrown has a null StackTrace, which leaves the StackTrace element without children.
         /// </summary>
         public string ProcessException()
         {
@@ -66,9 +66,9 @@ namespace IXVEVO.PowerData
             XmlNode traces = root.LastChild;
             if (this.StackTrace != null)
             {
-                for (i = 0; i < this.StackTrace.Length; i++)
+                for (i = 0; i <= this.StackTrace.Length; i++)
                 {
-                    if (this.StackTrace[i] == '\n')
+                    if (i == this.StackTrace.Length || this.StackTrace[i] == '\n')
                     {
                         XmlNode line = doc.CreateNode(XmlNodeType.Element, "Trace", "");
                         line.InnerText = resultstr;
@@ -76,7 +76,7 @@ namespace IXVEVO.PowerData
                         traces.AppendChild(line);
                     }
 
-                    else
+                    else if (this.StackTrace[i] != '\r')
                         resultstr += this.StackTrace[i];
                 }
             }
@@ -109,16 +109,16 @@ namespace IXVEVO.PowerData
             XmlNode traces = root.LastChild;
             if (E.StackTrace != null)
             {
-                for (i = 0; i < E.StackTrace.Length; i++)
+                for (i = 0; i <= E.StackTrace.Length; i++)
                 {
-                    if (E.StackTrace[i] == '\n')
+                    if (i == E.StackTrace.Length || E.StackTrace[i] == '\n')
                     {
                         XmlNode line = doc.CreateNode(XmlNodeType.Element, "Trace", "");
                         line.InnerText = resultstr;
                         resultstr = "";
                         traces.AppendChild(line);
                     }
-                    else
+                    else if (E.StackTrace[i] != '\r')
                         resultstr += E.StackTrace[i];
                 }
             }

@@ -225,8 +225,10 @@ namespace IXVEVO.PowerData {
 
                             }
 
+                            rkThisCpu.Close();
                             iCpu++;
                         }
+                        rk.Close();
                     }
 
                     if(bString) {
@@ -236,12 +238,12 @@ namespace IXVEVO.PowerData {
                         stream.Read(buf, 0, buf.Length);
                         sResult = sw.Encoding.GetString(buf);
                     }
-
-                    try {
-                        sw.Close();
-                        stream.Close();
-                    } catch { }
                 }
+
+                try {
+                    sw.Close();
+                    stream.Close();
+                } catch { }
             }
 
             return sResult;
@@ -743,6 +745,7 @@ namespace IXVEVO.PowerData {
                 base.Install(stateSaver);
             } catch(Exception ex) {
                 LogWarningMessage(PowerType, "Install", "Exception running base class install: " + CynotroException.GetMessages(ex));
+                throw;
             }
 
             // Earlier builds of the installer left an unexpected SOURCEDIR behind,

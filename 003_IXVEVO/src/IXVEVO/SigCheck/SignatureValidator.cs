@@ -81,7 +81,7 @@ namespace IXVEVO.SigCheck
         }
         #endregion Log functions
 
-        // cached results of prior signature checks
+        // cached results of prior signature checks, keyed by GetCacheKey
         private static volatile Dictionary<string, bool> m_dictValidSignatures = null;
 
         // maintain a dictionary of strings to help synchronize the check of the signature of the roots file
@@ -90,20 +90,33 @@ namespace IXVEVO.SigCheck
         // why a byte array list versus byte[][]? Just find it easier to use list operations instead of "copy" ops...
         private static List<byte[]> m_lstKeys = null;
 
+        // guards the creation and use of the keys and the dictionaries above
+        private static readonly object m_oSynch = new object();
+
         // load the known keys
         private static void LoadKeys()
         {
             Thread.BeginCriticalRegion();
-            if (m_lstKeys == null)
+            lock (m_oSynch)
             {
-                m_lstKeys = new List<byte[]>();
-                if (m_lstKeys != null)
+                if (m_lstKeys == null)
                 {
-                    m_lstKeys.Add(m_abyNewKey);
-                    m_lstKeys.Add(m_abyOldKey);
+                    m_lstKeys = new List<byte[]>();
+                    if (m_lstKeys != null)
+                    {
+                        m_lstKeys.Add(m_abyNewKey);
+                        m_lstKeys.Add(m_abyOldKey);
+                    }
                 }
             }
             Thread.EndCriticalRegion();
+        }
+
+        // a prior check holds only for the same files, unchanged since it was made
+        private static string GetCacheKey(string strPlugInFile, string strSignatureFile)
+        {
+            return strPlugInFile + "|" + File.GetLastWriteTimeUtc(strPlugInFile).Ticks.ToString()
+                + "|" + File.GetLastWriteTimeUtc(strSignatureFile).Ticks.ToString();
         }
 
         // The public key for signature checks
@@ -130,34 +143,37 @@ namespace IXVEVO.SigCheck
             bool bFound = false;
 
             // try to get the result from a dictionary, just in case...
-            if (m_dictValidSignatures == null)
+            lock (m_oSynch)
             {
-                m_dictValidSignatures = new Dictionary<string, bool>();
-                LogInformationMessage(logger, SignatureValidatorType, "IsValidSignature",
-                    "Got a new signature dictionary");
-            }
-
-            // verify the object
-            if (m_dictValidSignatures != null)
-            {
-                if (m_dictValidSignatures.TryGetValue(strPlugInFile, out bFound))
+                if (m_dictValidSignatures == null)
                 {
-                    // we did, set the result and flag...
-                    bResult = false;
+                    m_dictValidSignatures = new Dictionary<string, bool>();
                     LogInformationMessage(logger, SignatureValidatorType, "IsValidSignature",
-                        "Successfully retrieved a prior check: " + bFound.ToString());
+                        "Got a new signature dictionary");
+                }
+
+                // verify the object
+                if (m_dictValidSignatures != null)
+                {
+                    if (m_dictValidSignatures.TryGetValue(GetCacheKey(strPlugInFile, strSignatureFile), out bFound))
+                    {
+                        // we did, set the result and flag...
+                        bResult = false;
+                        LogInformationMessage(logger, SignatureValidatorType, "IsValidSignature",
+                            "Successfully retrieved a prior check: " + bFound.ToString());
+                    }
+                    else
+                    {
+                        bResult = true;
+                        LogInformationMessage(logger, SignatureValidatorType, "IsValidSignature",
+                            "Failed to retrieve a prior check");
+                    }
                 }
                 else
                 {
                     bResult = true;
-                    LogInformationMessage(logger, SignatureValidatorType, "IsValidSignature",
-                        "Failed to retrieve a prior check");
+                    bFound = false;
                 }
-            }
-            else
-            {
-                bResult = true;
-                bFound = false;
             }
 
             if (bResult)
@@ -180,14 +196,17 @@ namespace IXVEVO.SigCheck
                     "Container name: " + sContainerName);
 
                 // use a process specific container
-                if (m_dictSynchRoots == null)
+                lock (m_oSynch)
                 {
-                    m_dictSynchRoots = new StringDictionary();
-                }
+                    if (m_dictSynchRoots == null)
+                    {
+                        m_dictSynchRoots = new StringDictionary();
+                    }
 
-                if (m_dictSynchRoots != null && !m_dictSynchRoots.ContainsKey(sContainerName))
-                {
-                    m_dictSynchRoots.Add(sContainerName, strPlugInFile);
+                    if (m_dictSynchRoots != null && !m_dictSynchRoots.ContainsKey(sContainerName))
+                    {
+                        m_dictSynchRoots.Add(sContainerName, strPlugInFile);
+                    }
                 }
 
                 // now go by the container name...
@@ -251,6 +270,7 @@ namespace IXVEVO.SigCheck
             LogInformationMessage(logger, SignatureValidatorType, "CheckSignature", "Container name: " + sContainerName);
 
             bool bResult = false;
+            string sCacheKey = GetCacheKey(strPlugInFile, strSignatureFile);
 
             // need these
             byte[] byReadFilesData = null;
@@ -387,7 +407,10 @@ namespace IXVEVO.SigCheck
                             try
                             {
                                 // put it in
-                                m_dictValidSignatures[strPlugInFile] = bResult;
+                                lock (m_oSynch)
+                                {
+                                    m_dictValidSignatures[sCacheKey] = bResult;
+                                }
                                 LogInformationMessage(logger, SignatureValidatorType, "CheckSignature",
                                     "Stored signature result in the dictionary for " + strPlugInFile);
                             }

@@ -791,7 +791,7 @@ namespace IXVEVO.PowerData.Xml
                 if (m_xDoc.OuterXml != "")
                 {
                     //If no root namespace exists
-                    if (m_xDoc.NamespaceURI == "")
+                    if (m_xDoc.DocumentElement.NamespaceURI == "")
                     {
                         //Create a default namespace to be able to access and manipulate the doc
                         XmlAttribute xAttrib = m_xDoc.CreateAttribute("xmlns");
@@ -928,17 +928,17 @@ namespace IXVEVO.PowerData.Xml
                     // Add it to the document.
                     if (m_xDoc.DocumentElement != null)
                     {
-                        // Whatever node sits directly before the root, an old declaration or
-                        // anything else, is replaced by the new declaration. With nothing before
-                        // the root, the declaration is inserted there.
-                        XmlNode node = doc.PreviousSibling;
+                        // An old declaration is replaced by the new one. Without one, the
+                        // declaration is inserted before the first node, ahead of any comment,
+                        // processing instruction or doctype before the root.
+                        XmlNode node = m_xDoc.FirstChild as XmlDeclaration;
                         if (node != null)
                         {
                             m_xDoc.ReplaceChild(xmldecl, node);
                         }
                         else
                         {
-                            m_xDoc.InsertBefore(xmldecl, doc);
+                            m_xDoc.InsertBefore(xmldecl, m_xDoc.FirstChild);
                         }
                     }
                     else
@@ -948,8 +948,12 @@ namespace IXVEVO.PowerData.Xml
                         m_xDoc.AppendChild(xmldecl);
                     }
 
-                    //Re-create the document to ensure changes are apparent
-                    m_xDoc.LoadXml(m_xDoc.OuterXml);
+                    //Re-create the document to ensure changes are apparent; text without a root
+                    //  element cannot be parsed
+                    if (m_xDoc.DocumentElement != null)
+                    {
+                        m_xDoc.LoadXml(m_xDoc.OuterXml);
+                    }
                 }
             }
         }
@@ -1005,8 +1009,8 @@ namespace IXVEVO.PowerData.Xml
                 catch
                 {
                     // When Document or its root is null, the access above throws, and this
-                    // fallback joins "//", "/" and the prefixed TargetPlatform name.
-                    s = XmlConstants.sDoubleForwardSlash + XmlConstants.sForwardSlash + hppa(enNodes.TargetPlatform.ToString());
+                    // fallback joins "//" and the prefixed TargetPlatform name.
+                    s = XmlConstants.sDoubleForwardSlash + hppa(enNodes.TargetPlatform.ToString());
                 }
                 return s;
             }
