@@ -71,11 +71,17 @@ namespace IXVEVO.Tests
             File.WriteAllText(sOther, "payload");
             using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(1024))
             {
-                byte[] abySignature = rsa.SignData(File.ReadAllBytes(sOther), new SHA1CryptoServiceProvider());
-                Array.Reverse(abySignature);
-                File.WriteAllBytes(sOther + ".hpsign", abySignature);
+                WriteSignature(sOther, rsa);
             }
             Assert.False(SignatureValidator.IsValidSignature(sOther, sOther + ".hpsign"));
+        }
+
+        /// <summary>Writes sFile's signature by rsa, reversed as the validator reads it, to sFile + ".hpsign".</summary>
+        private static void WriteSignature(string sFile, RSACryptoServiceProvider rsa)
+        {
+            byte[] abySignature = rsa.SignData(File.ReadAllBytes(sFile), new SHA1CryptoServiceProvider());
+            Array.Reverse(abySignature);
+            File.WriteAllBytes(sFile + ".hpsign", abySignature);
         }
 
         [Fact]
@@ -86,9 +92,7 @@ namespace IXVEVO.Tests
             FieldInfo keys = typeof(SignatureValidator).GetField("m_lstKeys", BindingFlags.NonPublic | BindingFlags.Static);
             using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(1024))
             {
-                byte[] abySignature = rsa.SignData(File.ReadAllBytes(sFile), new SHA1CryptoServiceProvider());
-                Array.Reverse(abySignature);
-                File.WriteAllBytes(sFile + ".hpsign", abySignature);
+                WriteSignature(sFile, rsa);
                 keys.SetValue(null, new List<byte[]> { rsa.ExportCspBlob(false) });
             }
             try

@@ -141,6 +141,7 @@ namespace IXVEVO.SigCheck
             // do the validation here...
             bool bResult = true;
             bool bFound = false;
+            string sCacheKey = GetCacheKey(strPlugInFile, strSignatureFile);
 
             // try to get the result from a dictionary, just in case...
             lock (m_oSynch)
@@ -155,7 +156,7 @@ namespace IXVEVO.SigCheck
                 // verify the object
                 if (m_dictValidSignatures != null)
                 {
-                    if (m_dictValidSignatures.TryGetValue(GetCacheKey(strPlugInFile, strSignatureFile), out bFound))
+                    if (m_dictValidSignatures.TryGetValue(sCacheKey, out bFound))
                     {
                         // we did, set the result and flag...
                         bResult = false;
@@ -223,7 +224,7 @@ namespace IXVEVO.SigCheck
                             try
                             {
                                 bFound = CheckSignature(strPlugInFile, strSignatureFile,
-                                    sContainerName, logger);
+                                    sContainerName, sCacheKey, logger);
                             }
                             catch
                             {
@@ -248,7 +249,7 @@ namespace IXVEVO.SigCheck
 
                 if (!bLocked)
                 {
-                    bFound = CheckSignature(strPlugInFile, strSignatureFile, sContainerName, logger);
+                    bFound = CheckSignature(strPlugInFile, strSignatureFile, sContainerName, sCacheKey, logger);
                 }
             }
 
@@ -260,7 +261,7 @@ namespace IXVEVO.SigCheck
         /// <summary>
         /// this method does the hard work of validating the signature.
         /// </summary>
-        private static bool CheckSignature(string strPlugInFile, string strSignatureFile, string sContainerName, PowerLogger logger)
+        private static bool CheckSignature(string strPlugInFile, string strSignatureFile, string sContainerName, string sCacheKey, PowerLogger logger)
         {
             LogTraceInMessage(logger, SignatureValidatorType, "CheckSignature", "Entered");
 
@@ -270,7 +271,6 @@ namespace IXVEVO.SigCheck
             LogInformationMessage(logger, SignatureValidatorType, "CheckSignature", "Container name: " + sContainerName);
 
             bool bResult = false;
-            string sCacheKey = GetCacheKey(strPlugInFile, strSignatureFile);
 
             // need these
             byte[] byReadFilesData = null;

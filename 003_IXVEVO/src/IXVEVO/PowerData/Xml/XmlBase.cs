@@ -921,7 +921,6 @@ namespace IXVEVO.PowerData.Xml
             if (m_xDoc != null)
             {
                 {
-                    XmlNode doc = m_xDoc.DocumentElement;
                     XmlDeclaration xmldecl;
                     // A version 1.0, utf-8 declaration with no standalone value.
                     xmldecl = m_xDoc.CreateXmlDeclaration(XmlConstants.sVersion, XmlConstants.sDefaultEncoding, null);
@@ -940,19 +939,15 @@ namespace IXVEVO.PowerData.Xml
                         {
                             m_xDoc.InsertBefore(xmldecl, m_xDoc.FirstChild);
                         }
+
+                        //Re-create the document to ensure changes are apparent
+                        m_xDoc.LoadXml(m_xDoc.OuterXml);
                     }
                     else
                     {
                         // Without a root element, the declaration is appended after any existing
-                        // children.
+                        // children; text without a root element cannot be reparsed.
                         m_xDoc.AppendChild(xmldecl);
-                    }
-
-                    //Re-create the document to ensure changes are apparent; text without a root
-                    //  element cannot be parsed
-                    if (m_xDoc.DocumentElement != null)
-                    {
-                        m_xDoc.LoadXml(m_xDoc.OuterXml);
                     }
                 }
             }
