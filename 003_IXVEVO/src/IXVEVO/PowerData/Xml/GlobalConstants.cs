@@ -16,7 +16,7 @@ namespace IXVEVO.PowerData.Xml
         //For Xml
         public const string sNameSpaceUri = "schemas-hp-com.HPPA.HPPowerData";
         /// <summary>
-        /// Attribute name read by XmlBase.DefaultNamespace.
+        /// Attribute name that XmlBase.DefaultNamespace reads and SetRootNamespaceAndReload adds.
         /// </summary>
         public const string sXmlns = "xmlns";
         public const string sDefaultNamespacePrefix = "hppa";

@@ -60,7 +60,7 @@ namespace IXVEVO.PowerData.Xml
         /// Prefix that GetNamespaceMgr binds to the root element's namespace and that
         /// InsertDefaultNameSpacePrefix puts before node names.
         /// </summary>
-        protected string m_sNameSpacePrefix = "hppa";
+        protected string m_sNameSpacePrefix = XmlConstants.sDefaultNamespacePrefix;
         protected string m_sValidationError = string.Empty;
         /// <summary>
         /// These two and the three flags further down are combined by SetValidationFlags. With the
@@ -794,9 +794,8 @@ namespace IXVEVO.PowerData.Xml
                     if (m_xDoc.DocumentElement.NamespaceURI == "")
                     {
                         //Create a default namespace to be able to access and manipulate the doc
-                        XmlAttribute xAttrib = m_xDoc.CreateAttribute("xmlns");
-                        // The same namespace string as XmlConstants.sNameSpaceUri.
-                        xAttrib.Value = "schemas-hp-com.HPPA.HPPowerData";
+                        XmlAttribute xAttrib = m_xDoc.CreateAttribute(XmlConstants.sXmlns);
+                        xAttrib.Value = XmlConstants.sNameSpaceUri;
                         m_xDoc.DocumentElement.Attributes.Append(xAttrib);
                         // An xmlns attribute added through the DOM does not change the namespace
                         // of elements already parsed, so the text is reparsed to put every
@@ -870,7 +869,7 @@ namespace IXVEVO.PowerData.Xml
             if (sXpath != null)
             {
                 //Allows double forward slashes to appear in an XPath expression
-                if (sXpath == "//")
+                if (sXpath == XmlConstants.sDoubleForwardSlash)
                 {
                     sRet = sXpath.Insert(2, NameSpacePrefixWithColon);
                 }
