@@ -538,7 +538,7 @@ namespace IXVEVO.PowerData {
             if(true == bDatFile) {
                 bResult = true;
             } else {
-                ShowMessageBox(Constants.NOHPPOWERDATA, "IXVEVO Power Data");
+                ShowMessageBox(Constants.NOHPPOWERDATA, Constants.HPPOWERDATA);
                 bResult = false;
             }
 
@@ -674,14 +674,14 @@ namespace IXVEVO.PowerData {
                     bResult = true;
                 } catch(Exception ex) {
                     LogErrorMessage(PowerType, "HPITInstall", "Error updating the DAT file, DatFileName == " + DatFileName + " BakFileName == " + BakFileName + ". Error: " + CynotroException.GetMessages(ex));
-                    ShowMessageBox(Constants.NOHPPOWERDATA, "IXVEVO Power Data");
+                    ShowMessageBox(Constants.NOHPPOWERDATA, Constants.HPPOWERDATA);
                     bResult = false;
                     throw new InstallException(CynotroException.GetMessages(ex));
                 }
             } else {
                 LogErrorMessage(PowerType, "HPITInstall", "Null reference attempting to find updated IXVEVO Power Data.");
                 bResult = false;
-                ShowMessageBox(Constants.NOHPPOWERDATA, "IXVEVO Power Data");
+                ShowMessageBox(Constants.NOHPPOWERDATA, Constants.HPPOWERDATA);
             }
 
             try {
@@ -736,7 +736,7 @@ namespace IXVEVO.PowerData {
 
             if(false == bGotDat) {
                 // we don't want the install to complete in this case:
-                ShowMessageBox(Constants.NOHPPOWERDATA, "IXVEVO Power Data");
+                ShowMessageBox(Constants.NOHPPOWERDATA, Constants.HPPOWERDATA);
                 throw new InstallException(Constants.NOHPPOWERDATA);
             }
 
@@ -952,12 +952,12 @@ namespace IXVEVO.PowerData {
                     File.Copy(sFileName, DatFileName, true);
                 } catch(Exception ex) {
                     LogErrorMessage(PowerType, "Commit", "Error updating the DAT file, DatFileName == " + DatFileName + " BakFileName == " + BakFileName + ". Error: " + CynotroException.GetMessages(ex));
-                    ShowMessageBox(Constants.NOHPPOWERDATA, "IXVEVO Power Data");
+                    ShowMessageBox(Constants.NOHPPOWERDATA, Constants.HPPOWERDATA);
                     throw new InstallException(CynotroException.GetMessages(ex));
                 }
             } else {
                 LogErrorMessage(PowerType, "Commit", "Null reference attempting to find updated IXVEVO Power Data.");
-                ShowMessageBox(Constants.NOHPPOWERDATA, "IXVEVO Power Data");
+                ShowMessageBox(Constants.NOHPPOWERDATA, Constants.HPPOWERDATA);
             }
 
             try {
