@@ -670,7 +670,7 @@ namespace setup
 												sArguments += "HPPowerDataUpdate.msi";
 											}
 
-											sArguments += @"" + "\"";
+											sArguments += "\"";
 
 											LogInformationMessage("setup.exe", "Main", "MSI package filename appended appended: " + sArguments);
 
