@@ -48,7 +48,8 @@ namespace WindowsInstaller
 				}
 			}
 
-			String sAssembly = Path.Combine(Path.GetDirectoryName(sPackage), "IXVEVO.dll");
+			String sPackageDir = Path.GetDirectoryName(sPackage);
+			String sAssembly = Path.Combine(sPackageDir, "IXVEVO.dll");
 
 			if((false == bUninstall) && (false == bRepair))
 			{
@@ -57,7 +58,7 @@ namespace WindowsInstaller
 
 				foreach(String sPattern in new String[] { "*.xml", "*.xml.hpsign" })
 				{
-					foreach(String sFile in Directory.GetFiles(Path.GetDirectoryName(sPackage), sPattern))
+					foreach(String sFile in Directory.GetFiles(sPackageDir, sPattern))
 					{
 						File.Copy(sFile, Path.Combine(sTarget, Path.GetFileName(sFile)), true);
 					}
